@@ -1,0 +1,39 @@
+using Beldebex.Machine;
+using Beldebex.Machine.Tools;
+using GalaSoft.MvvmLight;
+using System.Collections.ObjectModel;
+namespace BraroTia.ViewModel
+{
+    /// <summary>
+    /// Shows the tools of one device. A ToolsUpdated refresh from any device replaces the list.
+    /// </summary>
+    public class DetailViewModel : ViewModelBase
+    {
+        public ObservableCollection<ITool> Tools { get; } = new ObservableCollection<ITool>();
+
+        public DetailViewModel()
+        {
+            Device.Refreshing += OnDeviceRefreshing;
+        }
+
+        public void SetDevice(IDevice device)
+        {
+            // device must not be null.
+            Tools.Clear();
+            device.Tools.ForEach(t => Tools.Add(t));
+        }
+
+        private void OnDeviceRefreshing(object sender, DeviceRefreshingEventArgs e)
+        {
+            if (e.State == RefreshState.ToolsUpdated)
+            {
+                var device = sender as IDevice;
+                if (device != null)
+                {
+                    Tools.Clear();
+                    device.Tools.ForEach(t => Tools.Add(t));
+                }
+            }
+        }
+    }
+}
