@@ -1,0 +1,39 @@
+// Stand-in for AvalonDock (a docking UI, not served by the registry): a plain content host that applies
+// a theme's resource dictionary.
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace AvalonDock.Themes
+{
+    public abstract class Theme
+    {
+        public abstract Uri GetResourceUri();
+    }
+}
+
+namespace AvalonDock
+{
+    public class DockingManager : ContentControl
+    {
+        public static readonly DependencyProperty ThemeProperty =
+            DependencyProperty.Register(nameof(Theme), typeof(Themes.Theme), typeof(DockingManager),
+                new PropertyMetadata(null, OnThemeChanged));
+
+        public Themes.Theme Theme
+        {
+            get { return (Themes.Theme)GetValue(ThemeProperty); }
+            set { SetValue(ThemeProperty, value); }
+        }
+
+        private static void OnThemeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var resources = ((DockingManager)d).Resources.MergedDictionaries;
+            resources.Clear();
+            if (e.NewValue is Themes.Theme theme)
+            {
+                resources.Add(new ResourceDictionary { Source = theme.GetResourceUri() });
+            }
+        }
+    }
+}
