@@ -1,0 +1,26 @@
+// Replacement for the maker's Beldebex.Extention library (not served anywhere).
+using System.Windows.Threading;
+
+namespace Beldebex.Extention.Classes
+{
+    public static class AppEx
+    {
+        /// <summary>
+        /// The UI dispatcher; events that views handle are raised through it when it is set.
+        /// </summary>
+        public static Dispatcher CurrentDispatcher { get; set; }
+    }
+}
+
+namespace Beldebex.Extention.Tokens
+{
+    /// <summary>
+    /// Messenger tokens shared by the view models.
+    /// </summary>
+    public static class MessengerToken
+    {
+        public static readonly string SelectDevice = nameof(SelectDevice);
+        public static readonly string IsAutoReadPofile = nameof(IsAutoReadPofile);
+        public static readonly string SelectedDeviceTempUnitChanged = nameof(SelectedDeviceTempUnitChanged);
+    }
+}
