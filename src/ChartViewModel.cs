@@ -14,7 +14,6 @@ using GalaSoft.MvvmLight.Messaging;
 using LiveCharts;
 using LiveCharts.Configurations;
 using LiveCharts.Wpf;
-using LiveCharts.Wpf.Charts.Base;
 using Beldebex.Extention.Tokens;
 using Beldebex.Language;
 using Beldebex.Machine;
@@ -537,6 +536,10 @@ namespace BraroTia.ViewModel
                     }
                 }));
 
+                if (!IsAutoSaveProfile)
+                {
+                    continue;
+                }
                 var stringBuilder = new StringBuilder();
                 // Rows carry only the time of day; the date is in the file name.
                 stringBuilder.AppendFormat(DateTime.Now.ToString("HH:mm:ss") ?? "");
@@ -565,6 +568,7 @@ namespace BraroTia.ViewModel
         public ChartViewModel(DevicesViewModel devicesViewModel)
         {
             DevicesVm = devicesViewModel;
+            SaveProfileFilePath = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Profiles")).FullName;
 
             App.Services.GetInstance<LanguageManager>().Changed += ChartViewModel_Changed;
             // Selecting a device only clears the chart. Curves are added after its refresh reports

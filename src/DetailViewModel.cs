@@ -1,6 +1,8 @@
+using Beldebex.Extention.Tokens;
 using Beldebex.Machine;
 using Beldebex.Machine.Tools;
 using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Messaging;
 using System.Collections.ObjectModel;
 namespace BraroTia.ViewModel
 {
@@ -14,6 +16,13 @@ namespace BraroTia.ViewModel
         public DetailViewModel()
         {
             Device.Refreshing += OnDeviceRefreshing;
+            Messenger.Default.Register<PropertyChangedMessage<IDevice>>(this, MessengerToken.SelectDevice, msg =>
+            {
+                if (msg.NewValue != null)
+                {
+                    SetDevice(msg.NewValue);
+                }
+            });
         }
 
         public void SetDevice(IDevice device)

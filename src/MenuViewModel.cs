@@ -1,4 +1,3 @@
-using Beldebex.Addition;
 using Beldebex.Communication.Sessions;
 using Beldebex.Language;
 using Beldebex.Machine;

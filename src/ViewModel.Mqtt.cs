@@ -1,6 +1,5 @@
 using Extention;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Runtime.CompilerServices;
 using System;
 using System.Text;
 using System.Threading.Tasks;

@@ -8,7 +8,6 @@ using System.Threading;
 using Extention.Debug;
 using BraroTia.DataServices;
 using Newtonsoft.Json.Linq;
-using Microsoft.Runtime.CompilerServices;
 using System.Windows;
 
 namespace BraroTia.ViewModel

@@ -2,7 +2,9 @@ using System.Windows;
 using Beldebex.Communication.Sessions;
 using Beldebex.Extention;
 using Beldebex.Extention.Classes;
+using Beldebex.Language;
 using Beldebex.Machine.Requesters;
+using BraroTia.DataServices;
 using BraroTia.ViewModel.Settings;
 using CommonServiceLocator;
 using Extention.Debug;
@@ -29,6 +31,8 @@ namespace BraroTia.ViewModel
             SimpleIoc.Default.Register<ILog>(() => Program.Log);
             SimpleIoc.Default.Register<SessionManager>();
             SimpleIoc.Default.Register<ConstValues>();
+            SimpleIoc.Default.Register<LanguageManager>();
+            SimpleIoc.Default.Register<IDataService, AccessDataService>();
 
             SimpleIoc.Default.Register<RequesterV0_3>();
             SimpleIoc.Default.Register<RequesterV0_4>();
@@ -55,6 +59,8 @@ namespace BraroTia.ViewModel
             SimpleIoc.Default.Register<DevicesViewModel>();
             SimpleIoc.Default.Register<DetailViewModel>();
             SimpleIoc.Default.Register<SettingViewModel>();
+            SimpleIoc.Default.Register<MqttViewModel>();
+            SimpleIoc.Default.Register<ReadingViewModel>();
         }
 
         /// <summary>
@@ -68,6 +74,8 @@ namespace BraroTia.ViewModel
         public DetailViewModel Detail => ServiceLocator.Current.GetInstance<DetailViewModel>();
         public SettingViewModel Setting => ServiceLocator.Current.GetInstance<SettingViewModel>();
         public ConstValues ConstValues => ServiceLocator.Current.GetInstance<ConstValues>();
+        public MqttViewModel Mqtt => ServiceLocator.Current.GetInstance<MqttViewModel>();
+        public ReadingViewModel Reading => ServiceLocator.Current.GetInstance<ReadingViewModel>();
 
         public static void Cleanup()
         { }

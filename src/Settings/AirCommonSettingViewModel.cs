@@ -1,7 +1,6 @@
 using Beldebex.Machine;
 using Beldebex.Machine.Settings;
 using Beldebex.Machine.Tools;
-using Beldebex.Machine.Tools.CmdRequests;
 using Beldebex.Communication.Protocol.Modbus;
 using System;
 using GalaSoft.MvvmLight;

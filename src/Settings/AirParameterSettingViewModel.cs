@@ -252,8 +252,7 @@ namespace BraroTia.ViewModel.Settings
                 {
                     Request(async (t) =>
                     {
-                        // Writes the same lock value 0 as UnlockParameterCommand.
-                        return await ((AirTool)t).ParameterLock.WriteAsync(0);
+                        return await ((AirTool)t).OnwerDevice.Requester.SaveParameterAsync(t.OnwerDevice);
                     });
                 }));
             }

@@ -1,3 +1,4 @@
+using Beldebex.Extention.Tokens;
 using Beldebex.Machine;
 using Beldebex.Machine.Settings;
 using Beldebex.Machine.Tools;
@@ -137,9 +138,15 @@ namespace BraroTia.ViewModel.Settings
             get => _YStep;
         }
 
-        public IChartValues TempValues { get; } 
+        public IChartValues TempValues { get; } = new ChartValues<MeasureModel>();
 
-        public IChartValues AirLevelValues { get; } 
+        public IChartValues AirLevelValues { get; } = new ChartValues<MeasureModel>();
+
+        public AirProfileSettingViewModel()
+        {
+            Messenger.Default.Register<PropertyChangedMessage<IDevice>>(this, MessengerToken.SelectDevice, msg => MsgSettingOpenUpdateTempUnitHandler(msg.NewValue));
+            Messenger.Default.Register<IDevice>(this, MessengerToken.SelectedDeviceTempUnitChanged, MsgDeviceSettingReportTempUnitSuccessHandler);
+        }
 
         static readonly int _DefaultChartAxisXMaxValue = 100;
 

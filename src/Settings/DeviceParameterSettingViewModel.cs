@@ -10,14 +10,8 @@ using Beldebex.Machine.Tools;
 using Beldebex.Machine.Settings;
 using Beldebex.Language;
 using System.Threading.Tasks;
-using Beldebex.Plot;
-using Beldebex.Plot.Drawables;
-using Beldebex.Machine.Channels;
-using Beldebex.Machine.Forms;
-using Beldebex.Machine.PLKs;
 using Microsoft.Win32;
 using Beldebex.Communication.Protocol.Modbus;
-using Beldebex.Communication.Link;
 using Beldebex.Communication.Sessions;
 
 namespace BraroTia.ViewModel.Settings

@@ -10,7 +10,6 @@ using GalaSoft.MvvmLight.Command;
 using Beldebex.Language;
 
 using Language = Beldebex.Language.Language;
-using MessageBox = Beldebex.CustomControl.MessageBox;
 using Timer = System.Timers.Timer;
 using System.Windows.Controls;
 

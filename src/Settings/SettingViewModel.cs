@@ -6,7 +6,6 @@ using Beldebex.Machine.Requesters;
 using Beldebex.Machine.Settings;
 using Beldebex.Machine.Tools;
 using GalaSoft.MvvmLight;
-using Microsoft.Runtime.CompilerServices;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

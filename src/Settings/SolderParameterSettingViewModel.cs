@@ -261,4 +261,16 @@ namespace BraroTia.ViewModel.Settings
 
         #endregion
     }
+
+
+    public class SolderingMachineParameterSettingViewModel : SolderParameterSettingViewModel
+    {
+        /// <summary>
+        /// Only the tool type differs; commands are inherited.
+        /// </summary>
+        public override ToolType ToolType
+        {
+            get { return ToolType.SingleAxisSolderingMachine; }
+        }
+    }
 }

@@ -2,7 +2,6 @@ using Beldebex.Communication.Protocol.Modbus;
 using Beldebex.Machine;
 using Beldebex.Machine.Settings;
 using GalaSoft.MvvmLight;
-using Microsoft.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace BraroTia.ViewModel.Settings

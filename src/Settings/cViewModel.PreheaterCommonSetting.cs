@@ -2,7 +2,6 @@ using Beldebex.Communication.Protocol.Modbus;
 using Beldebex.Machine.Settings;
 using Beldebex.Machine.Tools;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Runtime.CompilerServices;
 using System;
 
 namespace BraroTia.ViewModel.Settings

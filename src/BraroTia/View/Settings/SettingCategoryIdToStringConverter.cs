@@ -18,7 +18,7 @@ namespace BraroTia.View.Settings
             switch(vm.GroupType)
             {
                 case SettingGroupType.Profile:
-                    ret = "Cruve";
+                    ret = "Curve";
                     break;
                 case SettingGroupType.Parameter:
                     ret = "Parameter";

@@ -1,0 +1,9 @@
+namespace BraroTia.Model
+{
+    /// <summary>
+    /// An entry of DevicesViewModel.DeviceInfos.
+    /// </summary>
+    public class DeviceInfoModel
+    {
+    }
+}
