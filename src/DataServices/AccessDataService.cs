@@ -157,7 +157,7 @@ namespace BraroTia.DataServices
             foreach (var value in values)
             {
                 var parameter = _Factory.CreateParameter();
-                parameter.Value = value;
+                parameter.Value = value ?? DBNull.Value;
                 command.Parameters.Add(parameter);
             }
             return command;
