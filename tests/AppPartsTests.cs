@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Beldebex.Communication.Sessions;
 using Beldebex.Extention.Tokens;
+using Beldebex.Language;
 using Beldebex.Machine;
 using Beldebex.Machine.Requesters;
 using BraroTia.DataServices;
@@ -115,6 +116,28 @@ namespace BraroTia.Tests
             Messenger.Default.Unregister(recipient);
 
             Assert.Equal(new IDevice[] { device }, reported.ToArray());
+        }
+
+        [Fact]
+        public async Task LanguageSwitchChangesTextsAndCurveTitles()
+        {
+            var line = new SimulatedSession("SIM");
+            line.Open();
+            var device = StationDevice(line, 1);
+            await device.RefreshAsync(d => false);
+            var languages = new LanguageManager();
+            var changed = new List<Language>();
+            languages.Changed += (s, e) => changed.Add(e.Language);
+
+            var chinese = languages.GetStringValue("SearchingDevices");
+            var chineseTitles = device.GetRealtimeProfileNames();
+            languages.Language = Language.English;
+
+            Assert.Equal(new[] { Language.English }, changed.ToArray());
+            Assert.Equal("Searching devices...", languages.GetStringValue("SearchingDevices"));
+            Assert.NotEqual(chinese, languages.GetStringValue("SearchingDevices"));
+            Assert.Equal(new[] { "Tool 1", "Tool 2" }, device.GetRealtimeProfileNames().ToArray());
+            Assert.NotEqual(chineseTitles, device.GetRealtimeProfileNames());
         }
 
         [Fact]
