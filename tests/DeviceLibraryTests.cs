@@ -62,6 +62,25 @@ namespace BraroTia.Tests
             return null;
         }
 
+        /// <summary>
+        /// The states a refresh of the device reports through Device.Refreshing.
+        /// </summary>
+        private static async Task<RefreshState[]> RefreshStatesAsync(Device device, bool cancelled)
+        {
+            var states = new List<RefreshState>();
+            EventHandler<DeviceRefreshingEventArgs> handler = (s, e) => { if (s == device) states.Add(e.State); };
+            Device.Refreshing += handler;
+            try
+            {
+                await device.RefreshAsync(d => cancelled);
+            }
+            finally
+            {
+                Device.Refreshing -= handler;
+            }
+            return states.ToArray();
+        }
+
         [Fact]
         public async Task SearchFindsEachStationWithItsOwnProtocol()
         {
@@ -124,19 +143,8 @@ namespace BraroTia.Tests
             var station = new SimulatedStation(1, new RequesterV10(), "HS-2", ToolType.Air, ToolType.Unknow, ToolType.Solder);
             var device = new Device(Line(station), new RequesterV10(), 1);
             await new SolderTool(device, 2).SetTemp.WriteAsync(320);
-            var states = new List<RefreshState>();
-            EventHandler<DeviceRefreshingEventArgs> handler = (s, e) => { if (s == device) states.Add(e.State); };
-            Device.Refreshing += handler;
-            try
-            {
-                await device.RefreshAsync(d => false);
-            }
-            finally
-            {
-                Device.Refreshing -= handler;
-            }
 
-            Assert.Equal(new[] { RefreshState.Start, RefreshState.ToolsUpdated, RefreshState.Done }, states.ToArray());
+            Assert.Equal(new[] { RefreshState.Start, RefreshState.ToolsUpdated, RefreshState.Done }, await RefreshStatesAsync(device, false));
             Assert.Equal(new[] { ToolType.Air, ToolType.Unknow, ToolType.Solder, ToolType.Unknow, ToolType.Unknow, ToolType.Unknow },
                 device.Tools.Select(t => t.Type).ToArray());
             Assert.Equal(2, device.Tools[2].Index);
@@ -148,19 +156,8 @@ namespace BraroTia.Tests
         {
             var station = new SimulatedStation(1, new RequesterV2(), "HA-850", ToolType.Air);
             var device = new Device(Line(station), new RequesterV2(), 1);
-            var states = new List<RefreshState>();
-            EventHandler<DeviceRefreshingEventArgs> handler = (s, e) => { if (s == device) states.Add(e.State); };
-            Device.Refreshing += handler;
-            try
-            {
-                await device.RefreshAsync(d => true);
-            }
-            finally
-            {
-                Device.Refreshing -= handler;
-            }
 
-            Assert.Equal(new[] { RefreshState.Start, RefreshState.Done }, states.ToArray());
+            Assert.Equal(new[] { RefreshState.Start, RefreshState.Done }, await RefreshStatesAsync(device, true));
             Assert.Empty(device.Tools);
         }
 
