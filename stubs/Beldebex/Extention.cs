@@ -1,4 +1,5 @@
 // Replacement for the maker's Beldebex.Extention library (not served anywhere).
+using System;
 using System.Windows.Threading;
 
 namespace Beldebex.Extention.Classes
@@ -9,6 +10,26 @@ namespace Beldebex.Extention.Classes
         /// The UI dispatcher; events that views handle are raised through it when it is set.
         /// </summary>
         public static Dispatcher CurrentDispatcher { get; set; }
+
+        /// <summary>
+        /// Raises an event through CurrentDispatcher when it is set, else at once.
+        /// </summary>
+        internal static void Raise(Action raise)
+        {
+            if (CurrentDispatcher != null)
+            {
+                RaiseOnDispatcher(raise);
+            }
+            else
+            {
+                raise();
+            }
+        }
+
+        /// <summary>
+        /// Apart from Raise, so that a runtime without WPF's dispatcher never compiles it.
+        /// </summary>
+        private static void RaiseOnDispatcher(Action raise) => CurrentDispatcher.Invoke(raise);
     }
 }
 

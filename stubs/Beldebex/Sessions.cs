@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
+using Beldebex.Extention.Classes;
 
 namespace Beldebex.Communication.Sessions
 {
@@ -226,7 +227,7 @@ namespace Beldebex.Communication.Sessions
 
         private void OnSessionExceptionCatched(object sender, SessionExceptionEventArgs e)
         {
-            SessionExceptionCatched?.Invoke(this, e);
+            AppEx.Raise(() => SessionExceptionCatched?.Invoke(this, e));
         }
     }
 }

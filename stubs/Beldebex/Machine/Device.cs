@@ -239,28 +239,10 @@ namespace Beldebex.Machine
             return setting;
         }
 
-        /// <summary>
-        /// Raises Refreshing, through the UI dispatcher when there is one.
-        /// </summary>
         private void Raise(RefreshState state)
         {
             var args = new DeviceRefreshingEventArgs(state);
-            if (AppEx.CurrentDispatcher != null)
-            {
-                RaiseOnDispatcher(args);
-            }
-            else
-            {
-                Refreshing?.Invoke(this, args);
-            }
-        }
-
-        /// <summary>
-        /// Apart from Raise, so that a runtime without WPF's dispatcher never compiles it.
-        /// </summary>
-        private void RaiseOnDispatcher(DeviceRefreshingEventArgs args)
-        {
-            AppEx.CurrentDispatcher.Invoke(() => Refreshing?.Invoke(this, args));
+            AppEx.Raise(() => Refreshing?.Invoke(this, args));
         }
     }
 }
