@@ -109,8 +109,9 @@ namespace LiveCharts.Wpf
 
         public CartesianChart()
         {
-            AxisX = new FreezableCollection<Axis> { new Axis() };
-            AxisY = new FreezableCollection<Axis> { new Axis() };
+            // The view declares the axes.
+            AxisX = new FreezableCollection<Axis>();
+            AxisY = new FreezableCollection<Axis>();
             Series = new FreezableCollection<Series>();
             // Values change without telling the chart, so it redraws twice a second.
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
@@ -151,8 +152,8 @@ namespace LiveCharts.Wpf
         protected override void OnRender(DrawingContext drawingContext)
         {
             drawingContext.DrawRectangle(Brushes.Transparent, new Pen(Brushes.Gray, 1), new Rect(RenderSize));
-            Axis x = AxisX[0], y = AxisY[0];
-            if (x.MaxValue <= x.MinValue || y.MaxValue <= y.MinValue)
+            Axis x = AxisX.FirstOrDefault(), y = AxisY.FirstOrDefault();
+            if (x == null || y == null || x.MaxValue <= x.MinValue || y.MaxValue <= y.MinValue)
             {
                 return;
             }

@@ -3,6 +3,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace AvalonDock.Themes
 {
@@ -20,10 +21,21 @@ namespace AvalonDock
             DependencyProperty.Register(nameof(Theme), typeof(Themes.Theme), typeof(DockingManager),
                 new PropertyMetadata(null, OnThemeChanged));
 
+        public DockingManager()
+        {
+            // A theme's control colour, once it is applied.
+            SetResourceReference(BackgroundProperty, SystemColors.ControlBrushKey);
+        }
+
         public Themes.Theme Theme
         {
             get { return (Themes.Theme)GetValue(ThemeProperty); }
             set { SetValue(ThemeProperty, value); }
+        }
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            drawingContext.DrawRectangle(Background, null, new Rect(RenderSize));
         }
 
         private static void OnThemeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
