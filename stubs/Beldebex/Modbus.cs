@@ -110,7 +110,7 @@ namespace Beldebex.Communication.Protocol.Modbus
 
         public static bool IsValid(byte[] frame)
         {
-            return frame != null && frame.Length >= 4
+            return frame != null && frame.Length >= 5
                 && Crc(frame, frame.Length - 2) == (frame[frame.Length - 2] | (frame[frame.Length - 1] << 8));
         }
 
