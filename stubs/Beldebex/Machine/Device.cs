@@ -96,7 +96,7 @@ namespace Beldebex.Machine
         {
             Session = session;
             Requester = requester;
-            Address = S(Registers.Address);
+            Address = new Setting(this, Registers.Address);
             Address.Value = (int)address;
             Model = new StringSetting(this, (requester as Requester)?.ModelAddress ?? 0, Registers.ModelLength);
             ToolTypes = S(Registers.ToolTypes, Registers.SlotCount / 2);
@@ -232,10 +232,7 @@ namespace Beldebex.Machine
         private Setting S(ushort address, int count = 1)
         {
             var setting = new Setting(this, address, count);
-            if (address != Registers.Address)
-            {
-                Settings.Add(setting);
-            }
+            Settings.Add(setting);
             return setting;
         }
 
