@@ -90,7 +90,7 @@ namespace BraroTia.Tests
             devices.Add(device);
 
             await device.RefreshAsync(d => false);
-            Assert.Equal(new[] { ToolType.Air, ToolType.Solder }, detail.Tools.Take(2).Select(t => t.Type).ToArray());
+            Assert.Equal(new[] { ToolType.Air, ToolType.Solder }, detail.Tools.Skip(1).Select(t => t.Type).ToArray());
 
             detail.Tools.Clear();
             devices.Model.Selected = device;

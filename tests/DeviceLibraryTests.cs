@@ -138,17 +138,20 @@ namespace BraroTia.Tests
         }
 
         [Fact]
-        public async Task RefreshBuildsToolPerSlotAndReportsItsStates()
+        public async Task RefreshBuildsStationEntryThenFittedToolsAndReportsItsStates()
         {
-            var station = new SimulatedStation(1, new RequesterV10(), "HS-2", ToolType.Air, ToolType.Unknow, ToolType.Solder);
+            var station = new SimulatedStation(1, new RequesterV10(), "HS-2", ToolType.Unknow, ToolType.Air, ToolType.Unknow, ToolType.Solder);
             var device = new Device(Line(station), new RequesterV10(), 1);
-            await new SolderTool(device, 2).SetTemp.WriteAsync(320);
 
             Assert.Equal(new[] { RefreshState.Start, RefreshState.ToolsUpdated, RefreshState.Done }, await RefreshStatesAsync(device, false));
-            Assert.Equal(new[] { ToolType.Air, ToolType.Unknow, ToolType.Solder, ToolType.Unknow, ToolType.Unknow, ToolType.Unknow },
-                device.Tools.Select(t => t.Type).ToArray());
-            Assert.Equal(2, device.Tools[2].Index);
+            Assert.Equal(new[] { ToolType.Unknow, ToolType.Air, ToolType.Solder }, device.Tools.Select(t => t.Type).ToArray());
+            Assert.Equal(new[] { 0, 1 }, device.Tools.Skip(1).Select(t => t.Index).ToArray());
+
+            // A write to the tool after the empty slots reaches it, and it alone.
+            Assert.NotNull((await ((SolderTool)device.Tools[2]).SetTemp.WriteAsync(320)).WriteResp);
+            await device.RefreshAsync(d => false);
             Assert.Equal(320, ((SolderTool)device.Tools[2]).SetTemp.Value);
+            Assert.Equal(0, ((AirTool)device.Tools[1]).SetTemp.Value);
         }
 
         [Fact]
@@ -185,7 +188,7 @@ namespace BraroTia.Tests
             var device = new Device(Line(station), new RequesterV2(), 2);
             device.Model.Value = "HA-850";
             await device.RefreshAsync(d => false);
-            await ((AirTool)device.Tools[0]).SetTemp.WriteAsync(300);
+            await ((AirTool)device.Tools[1]).SetTemp.WriteAsync(300);
 
             var structure = device.GetMainSettingStructre();
             var first = await device.ReadMainSettingAsync();

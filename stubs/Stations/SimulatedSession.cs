@@ -53,14 +53,16 @@ namespace Stubs.Stations
         private readonly Dictionary<ushort, ushort> _Registers = new Dictionary<ushort, ushort>();
         private readonly Dictionary<ushort, bool> _Coils = new Dictionary<ushort, bool>();
         private readonly Dictionary<ushort, ushort> _Factory;
+        private readonly ToolType[] _Slots = new ToolType[Registers.SlotCount];
         private readonly Tool[] _Tools;
 
         public SimulatedStation(byte address, Requester protocol, string model, params ToolType[] tools)
         {
             Address = address;
             var device = new Device(null, protocol, address);
-            _Tools = Enumerable.Range(0, Registers.SlotCount)
-                .Select(i => Tool.Create(device, i, i < tools.Length ? tools[i] : ToolType.Unknow)).ToArray();
+            tools.CopyTo(_Slots, 0);
+            // Fitted slots only, numbered from 0 as the library numbers them.
+            _Tools = tools.Where(t => t != ToolType.Unknow).Select((t, i) => Tool.Create(device, i, t)).ToArray();
             foreach (var setting in device.Settings.Concat(_Tools.SelectMany(t => t.Settings)))
             {
                 for (int i = 0; i < setting.Count; i++)
@@ -85,11 +87,11 @@ namespace Stubs.Stations
             _Registers[Registers.ReturnToFactory] = 0;
             for (int i = 0; i < Registers.SlotCount; i += 2)
             {
-                _Registers[(ushort)(Registers.ToolTypes + i / 2)] = (ushort)(((int)_Tools[i].Type << 8) | (int)_Tools[i + 1].Type);
+                _Registers[(ushort)(Registers.ToolTypes + i / 2)] = (ushort)(((int)_Slots[i] << 8) | (int)_Slots[i + 1]);
             }
             for (int i = 0; i < Registers.SlotCount; i++)
             {
-                _Registers[(ushort)(Registers.Realtime + i)] = _Tools[i].Type == ToolType.Ionizer ? (ushort)0 : (ushort)25;
+                _Registers[(ushort)(Registers.Realtime + i)] = _Tools.ElementAtOrDefault(i)?.Type == ToolType.Ionizer ? (ushort)0 : (ushort)25;
             }
             _Factory = new Dictionary<ushort, ushort>(_Registers);
         }
@@ -166,7 +168,7 @@ namespace Stubs.Stations
         /// </summary>
         private void MoveRealtime()
         {
-            foreach (var tool in _Tools.Where(t => t.Type != ToolType.Unknow))
+            foreach (var tool in _Tools)
             {
                 var setTemp = (tool as AirTool)?.SetTemp ?? (tool as SolderTool)?.SetTemp ?? (tool as PreheaterTool)?.SetTemp;
                 int target = setTemp == null ? 0 : (short)_Registers[setTemp.Address];

@@ -60,8 +60,8 @@ namespace Beldebex.Machine
         void InitializeSettings();
 
         /// <summary>
-        /// Reads the tool types, builds a tool per slot and reads every setting; stops once isCancelled
-        /// answers true.
+        /// Reads the tool types, builds the station's own entry (type Unknow) and a tool per fitted slot,
+        /// then reads every setting; stops once isCancelled answers true.
         /// </summary>
         Task RefreshAsync(Func<IDevice, bool> isCancelled);
 
@@ -76,7 +76,7 @@ namespace Beldebex.Machine
     public interface IProfile
     {
         /// <summary>
-        /// One name a live curve: a curve for every tool slot that holds a tool.
+        /// One name a live curve: a curve for every fitted tool.
         /// </summary>
         List<string> GetRealtimeProfileNames();
 
@@ -148,10 +148,11 @@ namespace Beldebex.Machine
                     return;
                 }
                 Tools.Clear();
-                var types = (byte[])ToolTypes.Value;
-                for (int i = 0; i < types.Length; i++)
+                // The station's own entry, then the fitted slots' tools numbered from 0.
+                Tools.Add(new Tool(this, -1, ToolType.Unknow));
+                foreach (var type in ((byte[])ToolTypes.Value).Where(t => t != 0))
                 {
-                    Tools.Add(Tool.Create(this, i, (ToolType)types[i]));
+                    Tools.Add(Tool.Create(this, Tools.Count - 1, (ToolType)type));
                 }
                 Raise(RefreshState.ToolsUpdated);
                 var settings = Settings.Concat(Tools.SelectMany(t => ((Tool)t).Settings));
@@ -219,7 +220,7 @@ namespace Beldebex.Machine
         }
 
         /// <summary>
-        /// The live value of every slot, or null when the read fails.
+        /// The live value of every tool by its Index, or null when the read fails.
         /// </summary>
         private async Task<int[]> ReadRealtimeAsync()
         {

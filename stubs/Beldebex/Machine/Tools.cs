@@ -1,5 +1,5 @@
 // Replacement for the maker's Beldebex.Machine.Tools (not served anywhere). This file is the register map:
-// the station's own registers, then each tool's settings at their offsets from the tool's slot.
+// the station's own registers, then each tool's settings at their offsets from the tool's block.
 using System.Collections.Generic;
 using Beldebex.Machine.Settings;
 
@@ -27,9 +27,9 @@ namespace Beldebex.Machine
         /// <summary>Type of each of the six tool slots, one byte a slot.</summary>
         public const ushort ToolTypes = 0x0018;
         public const int SlotCount = 6;
-        /// <summary>Live value of each slot (temperature, or ion balance), signed.</summary>
+        /// <summary>Live value of each fitted tool, by its Index (temperature, or ion balance), signed.</summary>
         public const ushort Realtime = 0x0020;
-        /// <summary>Registers of slot n start at ToolBase + n * ToolSize.</summary>
+        /// <summary>Registers of the tool of Index n (fitted tools counted from 0) start at ToolBase + n * ToolSize.</summary>
         public const ushort ToolBase = 0x0100;
         public const ushort ToolSize = 0x0040;
     }
@@ -49,7 +49,7 @@ namespace Beldebex.Machine.Tools
     }
 
     /// <summary>
-    /// A tool slot; type 0 slots have no settings.
+    /// A fitted tool, or the station's own entry (type 0), which has no settings.
     /// </summary>
     public class Tool : ITool
     {
