@@ -57,11 +57,16 @@ namespace BraroTia.Tests
             vm.ExitGroupCommand.Execute(c);
             Assert.Equal(new IDevice[] { a }, vm.Model.Selecteds.ToArray());
 
+            // Devices that leave the list, by a removed line or a new search, leave the group.
+            vm.JoinGroupCommand.Execute(c);
             sessions.AddSession(line1, true);
             sessions.AddSession(line2, true);
             sessions.RemoveSession(line1, false);
             Assert.Equal(new IDevice[] { c }, vm.Model.Devices.ToArray());
+            Assert.Equal(new IDevice[] { c }, vm.Model.Selecteds.ToArray());
             Assert.False(line1.IsOpen);
+            vm.Model.Devices.Clear();
+            Assert.Empty(vm.Model.Selecteds);
         }
 
         [Fact]

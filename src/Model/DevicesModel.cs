@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using Beldebex.Extention.Tokens;
 using Beldebex.Machine;
@@ -13,6 +14,22 @@ namespace BraroTia.Model
     public class DevicesModel : ObservableObject
     {
         private IDevice _Selected;
+
+        public DevicesModel()
+        {
+            // A device that leaves the list leaves the group; a cleared list empties it.
+            Devices.CollectionChanged += (s, e) =>
+            {
+                if (e.Action == NotifyCollectionChangedAction.Reset)
+                {
+                    Selecteds.Clear();
+                }
+                foreach (IDevice device in e.OldItems ?? new IDevice[0])
+                {
+                    Selecteds.Remove(device);
+                }
+            };
+        }
 
         public ObservableCollection<IDevice> Devices { get; } = new ObservableCollection<IDevice>();
 
