@@ -74,7 +74,7 @@ namespace uPLibrary.Networking.M2Mqtt
                 throw new IOException($"The broker refused the connection (return code {connack[1]}).");
             }
             new Thread(ReceiveLoop) { IsBackground = true }.Start();
-            _PingTimer = new Timer(_ => Send(0xC0, new List<byte>()), null, KeepAliveSeconds * 500, KeepAliveSeconds * 500);
+            _PingTimer = new Timer(_ => Ping(), null, KeepAliveSeconds * 500, KeepAliveSeconds * 500);
             return connack[1];
         }
 
@@ -135,6 +135,21 @@ namespace uPLibrary.Networking.M2Mqtt
             catch (Exception)
             {
                 // The connection is closed; nothing more arrives.
+            }
+        }
+
+        /// <summary>
+        /// Sends PINGREQ; once the connection is lost the client stops pinging instead of ending the program.
+        /// </summary>
+        private void Ping()
+        {
+            try
+            {
+                Send(0xC0, new List<byte>());
+            }
+            catch (Exception)
+            {
+                _PingTimer.Dispose();
             }
         }
 
