@@ -53,14 +53,14 @@ namespace Stubs.Stations
         private readonly Dictionary<ushort, ushort> _Registers = new Dictionary<ushort, ushort>();
         private readonly Dictionary<ushort, bool> _Coils = new Dictionary<ushort, bool>();
         private readonly Dictionary<ushort, ushort> _Factory;
-        private readonly ToolType[] _Slots = new ToolType[Registers.SlotCount];
         private readonly Tool[] _Tools;
 
         public SimulatedStation(byte address, Requester protocol, string model, params ToolType[] tools)
         {
             Address = address;
             var device = new Device(null, protocol, address);
-            tools.CopyTo(_Slots, 0);
+            var slots = new ToolType[Registers.SlotCount];
+            tools.CopyTo(slots, 0);
             // Fitted slots only, numbered from 0 as the library numbers them.
             _Tools = tools.Where(t => t != ToolType.Unknow).Select((t, i) => Tool.Create(device, i, t)).ToArray();
             foreach (var setting in device.Settings.Concat(_Tools.SelectMany(t => t.Settings)))
@@ -87,7 +87,7 @@ namespace Stubs.Stations
             _Registers[Registers.ReturnToFactory] = 0;
             for (int i = 0; i < Registers.SlotCount; i += 2)
             {
-                _Registers[(ushort)(Registers.ToolTypes + i / 2)] = (ushort)(((int)_Slots[i] << 8) | (int)_Slots[i + 1]);
+                _Registers[(ushort)(Registers.ToolTypes + i / 2)] = (ushort)(((int)slots[i] << 8) | (int)slots[i + 1]);
             }
             for (int i = 0; i < Registers.SlotCount; i++)
             {
