@@ -132,18 +132,18 @@ namespace BraroTia.ViewModel
                 }
 
                 // Closing the writer makes the read loop open a file in the new folder, since it
-                // reopens whenever the writer is null.
-                if (_ProfileStreamWriter != null)
+                // reopens whenever the writer is null. The path changes under the same lock, so
+                // the loop cannot reopen in the old folder in between.
+                lock (this)
                 {
-                    lock (this)
+                    if (_ProfileStreamWriter != null)
                     {
                         _ProfileStreamWriter.Close();
                         _ProfileStreamWriter = null;
                     }
-                }
 
-                _SaveProfileFilePath = value;
-                
+                    _SaveProfileFilePath = value;
+                }
 
                 RaisePropertyChanged(() => SaveProfileFilePath);
             }
@@ -360,6 +360,7 @@ namespace BraroTia.ViewModel
                 else
                 {
                     // Unit setting 0 gives 600. Any other value gives 1112.
+                    _Chart.AxisY[0].MinValue = 0;
                     _Chart.AxisY[0].MaxValue = Setting.GetIntOrDefault(device.Unit) == 0 ? 600 : 1112;
                 }
             }
@@ -376,7 +377,7 @@ namespace BraroTia.ViewModel
             // After three taken names this returns false and the writer stays null.
             for (int i = 0; i < 3; ++i)
             {
-                var path = Path.Combine(SaveProfileFilePath, string.Format("Device{0},{1},{2},{3}.csv", device.Address, device.Model, DateTime.Now.ToString("yyyyMMdd-HHmmss-FFFFFF"), device.Session.Name));
+                var path = Path.Combine(SaveProfileFilePath, string.Format("Device{0},{1},{2},{3}.csv", device.Address, device.Model, DateTime.Now.ToString("yyyyMMdd-HHmmss-FFFFFF"), device.Session?.Name));
                 if (!File.Exists(path))
                 {
                     _ProfileStreamWriter = new StreamWriter(path, false, Encoding.Default);
@@ -398,6 +399,12 @@ namespace BraroTia.ViewModel
 
         private bool _OpenProfileFile(IDevice device)
         {
+            // No folder set, or it no longer exists: nothing opens, and the row is dropped.
+            if (!Directory.Exists(SaveProfileFilePath))
+            {
+                return false;
+            }
+
             var paths = Directory.GetFiles(SaveProfileFilePath, "*.csv");
             var deviceAddr = "Device" + device.Address;
             // Matches names made by _CreateProfileFile for this address with today's date. Hours
@@ -501,8 +508,9 @@ namespace BraroTia.ViewModel
                 }
 
                 // Series must change on the UI thread. BeginInvoke does not wait, so the CSV row
-                // below may be written before the points appear.
-                _Chart.Dispatcher.BeginInvoke(new Action(() =>
+                // below may be written before the points appear. Before the chart is loaded,
+                // nothing is plotted.
+                _Chart?.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     int seriesCount = 0;
                     foreach (var node in nodeDict)
@@ -583,10 +591,10 @@ namespace BraroTia.ViewModel
                 _UpdateTempUnit(msg);
             });
 
-            // Runs for whichever device finished refreshing, not only the selected one.
+            // Runs only for the selected device; other devices' refreshes leave the chart alone.
             Device.Refreshing += (s, e) =>
             {
-                if (e.State == RefreshState.Done)
+                if (e.State == RefreshState.Done && s == DevicesVm.Model.Selected)
                 {
                     _ProcRefreshDeviceMessage(s as IDevice);
                 }
