@@ -7,10 +7,12 @@ using System.Collections.ObjectModel;
 namespace BraroTia.ViewModel
 {
     /// <summary>
-    /// Shows the tools of one device. A ToolsUpdated refresh from any device replaces the list.
+    /// Shows the tools of one device. A ToolsUpdated refresh of that device replaces the list.
     /// </summary>
     public class DetailViewModel : ViewModelBase
     {
+        private IDevice _Device;
+
         public ObservableCollection<ITool> Tools { get; } = new ObservableCollection<ITool>();
 
         public DetailViewModel()
@@ -28,6 +30,7 @@ namespace BraroTia.ViewModel
         public void SetDevice(IDevice device)
         {
             // device must not be null.
+            _Device = device;
             Tools.Clear();
             device.Tools.ForEach(t => Tools.Add(t));
         }
@@ -37,7 +40,7 @@ namespace BraroTia.ViewModel
             if (e.State == RefreshState.ToolsUpdated)
             {
                 var device = sender as IDevice;
-                if (device != null)
+                if (device != null && device == _Device)
                 {
                     Tools.Clear();
                     device.Tools.ForEach(t => Tools.Add(t));

@@ -94,10 +94,18 @@ namespace BraroTia.Tests
             var devices = new DevicesViewModel(new SessionManager());
             devices.Add(device);
 
+            devices.Model.Selected = device;
             await device.RefreshAsync(d => false);
             Assert.Equal(new[] { ToolType.Air, ToolType.Solder }, detail.Tools.Skip(1).Select(t => t.Type).ToArray());
 
+            // Another device's refresh leaves the shown tools alone.
+            var other = StationDevice(line, 2);
+            devices.Add(other);
+            await other.RefreshAsync(d => false);
+            Assert.Equal(device.Tools, detail.Tools);
+
             detail.Tools.Clear();
+            devices.Model.Selected = other;
             devices.Model.Selected = device;
             Assert.Equal(device.Tools, detail.Tools);
         }
