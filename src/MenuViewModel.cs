@@ -261,7 +261,11 @@ namespace BraroTia.ViewModel
         private void LanguageManager_Changed(object sender, LanguageChangedEventHandler e)
         {
             // Rebuilds the popup text in the new language even if the percentage has not changed.
-            this.UpdateProgressValue(true);
+            // Outside a search the popup keeps its final text.
+            if (this.IsFinding)
+            {
+                this.UpdateProgressValue(true);
+            }
         }
 
         private void OnDeviceRefreshing(object sender, DeviceRefreshingEventArgs e)
@@ -303,7 +307,8 @@ namespace BraroTia.ViewModel
             // Progress is the count of addresses probed so far over all addresses of all running
             // searches. For example, two ports over addresses 1 to 255 give a total of 510, and 51
             // addresses done gives 51 * 100 / 510 = 10%.
-            int value = total == 0 ? 0 : (++_FindCompletedAddrCount) * 100 / total;
+            // A forced refresh probes no address, so it does not count one.
+            int value = total == 0 ? 0 : (isForce ? _FindCompletedAddrCount : ++_FindCompletedAddrCount) * 100 / total;
             // The popup text is rebuilt only when the whole percentage changes or a refresh is
             // forced, not once for every address.
             if (!isForce && value == _FindCompletedProgress)
@@ -330,7 +335,7 @@ namespace BraroTia.ViewModel
             _FindCompletedAddrCount = 0;
             _FindCompletedProgress = 0;
             // 新建任务取消着陆器
-            _FindCTS = new CancellationTokenSource();
+            var findCTS = _FindCTS = new CancellationTokenSource();
             // 如果当前正在连接某端口，加入查找任务
             if (SessionManager.Default.IsOpen)
             {
@@ -364,6 +369,15 @@ namespace BraroTia.ViewModel
             // Every search catches its own exceptions, so this wait returns once all ports are
             // done or cancelled.
             await TaskEx.WhenAll(findDeviceAsks);
+            // The ports stay in the progress total until the whole search ends.
+            _RunningFindTaskCount -= findDeviceAsks.Count;
+            // A search started after this one was cancelled owns the token source now, and ends
+            // itself.
+            if (findCTS != _FindCTS)
+            {
+                findCTS.Dispose();
+                return;
+            }
             // 将当前会话设置为默认会话
             if (_DevicesVm.Model.Count > 0)
             {
@@ -444,10 +458,10 @@ namespace BraroTia.ViewModel
             }
             finally
             {
-                _RunningFindTaskCount--;
                 // A session is kept only if it found a device; otherwise it is removed without
-                // being made the default.
-                if (foundCount == 0)
+                // being made the default. A search that a newer one replaced leaves the sessions
+                // to it.
+                if (foundCount == 0 && cancellationToken == _FindCTS?.Token)
                 {
                     this.SessionManager.RemoveSession(session, false);
                 }
