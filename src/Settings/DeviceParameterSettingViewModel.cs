@@ -188,7 +188,7 @@ namespace BraroTia.ViewModel.Settings
                     {
                         Request(async (t) =>
                         {
-                            return await t.OnwerDevice.SoundState.WriteAsync(0);
+                            return await t.OnwerDevice.SoundState.WriteAsync(1);
                         });
                     }));
             }
@@ -203,7 +203,7 @@ namespace BraroTia.ViewModel.Settings
                     {
                         Request(async (t) =>
                         {
-                            return await t.OnwerDevice.SoundState.WriteAsync(1);
+                            return await t.OnwerDevice.SoundState.WriteAsync(0);
                         });
                     }));
             }
