@@ -135,7 +135,7 @@ namespace BraroTia.ViewModel
             }
         }
 
-        private uint _LimitRecordCountTick;
+        private readonly Dictionary<string, uint> _LimitRecordCountTicks = new Dictionary<string, uint>();
         /// <summary>
         /// 循环读取各设备的主要数据并加入保存队列，同时定期限制表的记录条数。
         /// </summary>
@@ -183,12 +183,13 @@ namespace BraroTia.ViewModel
                             {
                                 _ReadData.Add(new Tuple<string, object[]>(tableNames[i], item.Item2));
                                 // Unsigned subtraction keeps the elapsed time right across
-                                // TickCount wrap. One timer serves all devices, so at most one
-                                // table is trimmed per minute.
-                                if (unchecked((uint)(Environment.TickCount - (int)_LimitRecordCountTick)) >= 1000 * 60 * 1)
+                                // TickCount wrap. Each table has its own timer, so every table is
+                                // trimmed once a minute.
+                                _LimitRecordCountTicks.TryGetValue(tableNames[i], out uint tick);
+                                if (unchecked((uint)(Environment.TickCount - (int)tick)) >= 1000 * 60 * 1)
                                 {
                                     _DataService.LimitRecordCount(tableNames[i]);
-                                    _LimitRecordCountTick = (uint)Environment.TickCount;
+                                    _LimitRecordCountTicks[tableNames[i]] = (uint)Environment.TickCount;
                                 }
                             }
                         }
