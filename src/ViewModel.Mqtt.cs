@@ -90,9 +90,16 @@ namespace BraroTia.ViewModel
             {
                 return GetCmd("SendCommand", () => {
                     return IsConnected && !string.IsNullOrEmpty(SendData);
-                }, () =>
+                }, async () =>
                 {
-                    PublishAsync(SendData);
+                    try
+                    {
+                        await PublishAsync(SendData);
+                    }
+                    catch (Exception err)
+                    {
+                        MessageBox.Show(err.Message);
+                    }
                 });
             }
         }
@@ -143,10 +150,9 @@ namespace BraroTia.ViewModel
                 {
                     code = _Client.Connect(ClientId, User, Password);
                 }
-                // Success here only means Connect did not throw; the returned code is just
-                // printed.
+                // Only the broker's accept code, 0, counts as connected; the code is also printed.
                 Console.WriteLine(code);
-                return true;
+                return code == 0;
             }
             catch (Exception err)
             {
