@@ -225,10 +225,18 @@ namespace BraroTia.ViewModel.Settings
 
         private RelayCommand _Cmd1;
         /// <summary>
-        /// The read is not awaited, so the command returns before the read ends.
+        /// The command returns at the read's first wait, before the read ends. A failed read shows
+        /// its error in the response popup.
         /// </summary>
-        public RelayCommand GetProfileParamCommand => _Cmd1 ?? (_Cmd1 = new RelayCommand(() => {
-            ReadProfileAsync();
+        public RelayCommand GetProfileParamCommand => _Cmd1 ?? (_Cmd1 = new RelayCommand(async () => {
+            try
+            {
+                await ReadProfileAsync();
+            }
+            catch (Exception err)
+            {
+                SettingVm.ResponseInfo = err.Message;
+            }
         }));
 
         private RelayCommand _Cmd2;
@@ -321,7 +329,7 @@ namespace BraroTia.ViewModel.Settings
             }
             if (nodeCount == 0)
             {
-                SettingVm.ResponseInfo = $"读取成功{1}个。共{1}个。\n无曲线数据。";
+                SettingVm.ResponseInfo = $"读取成功{nodeCount}个。共{nodeCount}个。\n无曲线数据。";
                 return;
             }
 
@@ -340,7 +348,7 @@ namespace BraroTia.ViewModel.Settings
             XMaxValue = (int)(sum * 1.05);
 
             ProfileNodes = new List<ProfileNodeModel>(list);
-            SettingVm.ResponseInfo = $"读取成功{1}个。共{1}个。";
+            SettingVm.ResponseInfo = $"读取成功{nodeCount}个。共{nodeCount}个。";
         }
 
         void WriteProfileAsync()
